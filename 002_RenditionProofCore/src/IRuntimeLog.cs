@@ -1,0 +1,11 @@
+namespace RenditionProof.Core;
+
+/// <summary>
+/// Write records entries; FlushAsync returns a bool result.
+/// </summary>
+public interface IRuntimeLog
+{
+    void Write(RuntimeLogRecord record);
+
+    Task<bool> FlushAsync();
+}
