@@ -255,7 +255,7 @@ public partial class BatchScanWindow : Window, IDisposable
                             token)
                         .ConfigureAwait(false);
                     var blockers = doctor.Checks
-                        .Where(check => check.Status == DoctorCheckStatus.Blocked)
+                        .Where(check => check.Status == DoctorCheckStatus.Fail)
                         .ToList();
                     if (blockers.Count > 0)
                     {
@@ -307,7 +307,7 @@ public partial class BatchScanWindow : Window, IDisposable
                                 ffprobePath,
                                 ffmpegPath,
                                 voice?.Detector,
-                                assetJobs: assetJobs),
+                                maxConcurrency: assetJobs),
                             CompositeReportWriter.CreateDefault(branding),
                             project,
                             workItem.OutputPath,

@@ -132,7 +132,7 @@ public partial class WatchFolderWindow : System.Windows.Window, IDisposable
                         ((IProgress<ScanProgress>)scanProgress).Report(new ScanProgress(0, 0, "Loading and checking saved project."));
                         ProjectSpec project = await new ManifestSerializer().LoadProjectAsync(snapshot.Path, scanToken).ConfigureAwait(false);
                         ProjectToolRequirements toolRequirements = ProjectToolRequirementResolver.Resolve(project);
-                        DoctorReport preflight = await new EnvironmentDoctor().CheckAsync(
+                        DoctorResult preflight = await new EnvironmentDoctor().CheckAsync(
                             ffprobePath,
                             ffmpegPath,
                             AppContext.BaseDirectory,
@@ -159,16 +159,16 @@ public partial class WatchFolderWindow : System.Windows.Window, IDisposable
                         try
                         {
                         ScanReportResult result = await ScanReportRunner.RunAsync(
-                            ScanPipeline.CreateDefault(reportOutput, ffprobePath, ffmpegPath, voicePlugin?.Detector, jobs: jobs),
+                            ScanPipeline.CreateDefault(reportOutput, ffprobePath, ffmpegPath, voicePlugin?.Detector, maxConcurrency: jobs),
                             CompositeReportWriter.CreateDefault(branding),
                             project,
                             reportOutput,
                             scanProgress,
                             scanToken).ConfigureAwait(false);
-                        // Tells the processor whether the report's summary status is Failed.
+                        // Tells the processor whether the report's summary status is Fail.
                         // Because of that the processor can count blocking findings separately
                         // from input errors.
-                        return result.Summary.Status == FindingStatus.Failed;
+                        return result.Summary.Status == FindingStatus.Fail;
                         }
                         finally { voicePlugin?.Dispose(); }
                     },

@@ -18,3 +18,7 @@ public sealed record DiagnosticStatus(string Adapter, bool Available, string Mes
         ? [new DiagnosticCheck(Adapter, Adapter, Available ? DoctorCheckStatus.Pass : DoctorCheckStatus.Fail, Message)]
         : Checks;
 }
+
+public sealed class PacketManifest;
+
+public sealed class RenditionPackageArtifact;

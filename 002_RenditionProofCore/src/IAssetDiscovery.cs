@@ -7,7 +7,7 @@ public interface IAssetDiscovery
 {
     Task<IReadOnlyList<AssetRecord>> DiscoverAsync(
         string sourceId,
-        string locale,
+        string? locale,
         bool isMaster,
         string path,
         InputKind inputKind,

@@ -49,3 +49,8 @@ public sealed record RuntimeLogRecord
 
     public string? Stack { get; init; }
 }
+
+public static class RuntimeLogSchema
+{
+    public const int Version = 1;
+}

@@ -22,7 +22,7 @@ public sealed class ScanPipeline(
             "pipeline",
             "analysis",
             () => ScanCoreAsync(project, progress, cancellationToken),
-            completedMessage: _ => "analysis_completed").ConfigureAwait(false);
+            result: _ => "analysis_completed").ConfigureAwait(false);
 
     private async Task<ScanResult> ScanCoreAsync(
         ProjectSpec project,
@@ -55,7 +55,7 @@ public sealed class ScanPipeline(
             }
             catch (FileNotFoundException exception)
             {
-                RuntimeLog.Write("discovery", "input_missing", category: "quality_findings", paths: [path], level: "warning", exception: exception);
+                RuntimeLog.Write("discovery", "input_missing", result: "quality_findings", paths: [path], level: "warning", exception: exception);
                 scanResult.Findings.Add(new Finding
                 {
                     RuleId = "RP.INPUT.PATH",
@@ -70,7 +70,7 @@ public sealed class ScanPipeline(
             }
             catch (UnauthorizedAccessException exception)
             {
-                RuntimeLog.Write("discovery", "input_access_denied", category: "quality_findings", paths: [path], level: "warning", exception: exception);
+                RuntimeLog.Write("discovery", "input_access_denied", result: "quality_findings", paths: [path], level: "warning", exception: exception);
                 scanResult.Findings.Add(new Finding
                 {
                     RuleId = "RP.INPUT.ACCESS",
@@ -130,7 +130,7 @@ public sealed class ScanPipeline(
                     var probe = await mediaProbe.ProbeAsync(asset.FullPath, token).ConfigureAwait(false);
                     asset.Media = probe.Media;
                     asset.ProbeError = probe.Error;
-                    if (!probe.Success) RuntimeLog.Write("pipeline", "asset_probe_error", category: "quality_findings", paths: [asset.FullPath], level: "warning");
+                    if (!probe.Success) RuntimeLog.Write("pipeline", "asset_probe_error", result: "quality_findings", paths: [asset.FullPath], level: "warning");
                 }
                 ReportProgress($"Inspected {asset.RelativePath}");
                 // Audio analysis only runs when at least one of the two checks is enabled and the
@@ -142,7 +142,7 @@ public sealed class ScanPipeline(
                 // This check runs after hashing, probing and audio analysis, so a change to the
                 // source during that work is caught before the asset's results are used.
                 await hashProvider.EnsureSourceUnchangedAsync(asset, token).ConfigureAwait(false);
-                if (asset.AudioAnalysisError is not null || asset.VoiceActivityError is not null) RuntimeLog.Write("pipeline", "asset_analysis_error", category: "quality_findings", paths: [asset.FullPath], level: "warning");
+                if (asset.AudioAnalysisError is not null || asset.VoiceActivityError is not null) RuntimeLog.Write("pipeline", "asset_analysis_error", result: "quality_findings", paths: [asset.FullPath], level: "warning");
                 ReportProgress($"Analyzed {asset.RelativePath}");
             }).ConfigureAwait(false);
 
@@ -183,7 +183,7 @@ public sealed class ScanPipeline(
         }
         // This report marks analysis as done but not publication; reports are written elsewhere.
         progress?.Report(new ScanProgress(total, total, "Analysis complete; reports have not been published.", ScanProgressStage.Analysis));
-        RuntimeLog.Write("pipeline", "analysis_summary", category: "analysis_completed", count: result.Findings.Count);
+        RuntimeLog.Write("pipeline", "analysis_summary", result: "analysis_completed", count: result.Findings.Count);
         return result;
     }
 
@@ -247,7 +247,7 @@ public sealed class ScanPipeline(
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
         {
-            RuntimeLog.Write("audio", "proxy_analysis_error", category: "quality_findings", paths: [asset.FullPath], level: "warning", exception: exception);
+            RuntimeLog.Write("audio", "proxy_analysis_error", result: "quality_findings", paths: [asset.FullPath], level: "warning", exception: exception);
             RecordAudioFailure(exception.Message);
             return;
         }
@@ -275,7 +275,7 @@ public sealed class ScanPipeline(
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
                 {
-                    RuntimeLog.Write("audio", "pcm_analysis_error", category: "quality_findings", paths: [asset.FullPath], level: "warning", exception: exception);
+                    RuntimeLog.Write("audio", "pcm_analysis_error", result: "quality_findings", paths: [asset.FullPath], level: "warning", exception: exception);
                     asset.AudioAnalysisError = exception.Message;
                 }
             }
@@ -294,7 +294,7 @@ public sealed class ScanPipeline(
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
                 {
-                    RuntimeLog.Write("audio", "voice_analysis_error", category: "quality_findings", paths: [asset.FullPath], level: "warning", exception: exception);
+                    RuntimeLog.Write("audio", "voice_analysis_error", result: "quality_findings", paths: [asset.FullPath], level: "warning", exception: exception);
                     asset.VoiceActivityError = exception.Message;
                 }
             }

@@ -1,5 +1,14 @@
 namespace RenditionProof.Core;
 
+public sealed class UserPreferences
+{
+    public string? RecentProjectPath { get; set; }
+
+    public string? StudioName { get; set; }
+
+    public string? ReportAccentColor { get; set; }
+}
+
 /// <summary>
 /// A load result always carries preferences, with an optional warning.
 /// </summary>

@@ -78,7 +78,7 @@ public static class WatchIntakeProcessor
                 try
                 {
                     var hasFindings = await executeScanAsync(snapshot, outputPath, cancellationToken).ConfigureAwait(false);
-                    outcome = hasFindings ? WatchIntakeOutcome.FindingsFailed : WatchIntakeOutcome.Processed;
+                    outcome = hasFindings ? WatchIntakeOutcome.FindingsFailed : WatchIntakeOutcome.Completed;
                     if (hasFindings)
                     {
                         findingsFailed++;
