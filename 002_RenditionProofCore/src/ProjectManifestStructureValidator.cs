@@ -18,6 +18,7 @@ internal static class ProjectManifestStructureValidator
     private static readonly string[] ExpectationProperties = ["durationToleranceSeconds", "videoStreamCount", "audioStreamCount", "subtitleStreamCount", "requireAudioLanguageTag", "audioQuality", "voiceActivity"];
     private static readonly string[] AudioQualityProperties = ["enabled", "silenceThresholdDbFs", "longSilenceSeconds", "headTailSilenceSeconds", "clippingThresholdDbFs", "maxClippedSamplePercent", "maxChannelBalanceDb"];
     private static readonly string[] VoiceActivityProperties = ["enabled", "minimumConfidence", "globalOffsetToleranceSeconds", "boundaryToleranceSeconds", "missingSpeechRegionSeconds", "driftToleranceSeconds", "minimumAlignmentCoverage", "minimumSpeechOverlapRatio"];
+    private static readonly string[] PolicyProperties = ["schemaVersion", "expectations"];
 
     public static void ValidateJson(string text)
     {
@@ -44,6 +45,19 @@ internal static class ProjectManifestStructureValidator
         var expectations = JsonObject(root["expectations"], "project.expectations", ExpectationProperties);
         JsonObject(expectations["audioQuality"], "project.expectations.audioQuality", AudioQualityProperties);
         JsonObject(expectations["voiceActivity"], "project.expectations.voiceActivity", VoiceActivityProperties);
+    }
+
+    /// <summary>
+    /// A scan policy file, { schemaVersion, expectations }, under the same rules; its expectations
+    /// must have exactly a manifest's expectation properties.
+    /// </summary>
+    public static void ValidatePolicyJson(string text)
+    {
+        using var document = JsonDocument.Parse(text);
+        var root = JsonObject(document.RootElement, "policy", PolicyProperties);
+        var expectations = JsonObject(root["expectations"], "policy.expectations", ExpectationProperties);
+        JsonObject(expectations["audioQuality"], "policy.expectations.audioQuality", AudioQualityProperties);
+        JsonObject(expectations["voiceActivity"], "policy.expectations.voiceActivity", VoiceActivityProperties);
     }
 
     public static void ValidateYaml(string text)
