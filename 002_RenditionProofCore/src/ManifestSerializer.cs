@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using YamlDotNet.Core;
@@ -29,10 +30,11 @@ public sealed class ManifestSerializer
 
     /// <summary>
     /// A fresh instance on every call, so callers may change their copy: camelCase names, enums as
-    /// strings, indented output.
+    /// strings, indented output, and text such as "&lt;redacted-path&gt;" written as it reads.
     /// </summary>
     public static JsonSerializerOptions CreateJsonOptions() => new()
     {
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         WriteIndented = true,
         Converters = { new JsonStringEnumConverter() }
