@@ -169,14 +169,7 @@ public partial class MainWindow : Window
             return;
         }
         var project = ReadProject();
-        // A saved project is validated when it loads; the form is checked the same way here.
-        var errors = ProjectManifestValidator.Validate(project).Issues
-            .Where(issue => issue.Severity == ProjectValidationSeverity.Error).ToList();
-        if (errors.Count > 0)
-        {
-            ShowError("Fix the project first: " + string.Join("; ", errors.Select(issue => $"{issue.Property}: {issue.Message}")));
-            return;
-        }
+        if (ShowProjectErrors(project, "scanned")) return;
         tools.OutputDirectory = outputDirectory;
 
         scanCancellation = new CancellationTokenSource();
@@ -461,6 +454,7 @@ public partial class MainWindow : Window
     {
         using var _ = RuntimeLog.Bind(runtimeLog);
         var project = ReadProject();
+        if (ShowProjectErrors(project, "saved")) return false;
         saveAs |= projectPath is null;
         var target = projectPath;
         if (saveAs)
@@ -494,6 +488,21 @@ public partial class MainWindow : Window
             ShowError("The project was not saved: " + ex.Message);
             return false;
         }
+    }
+
+    /// <summary>
+    /// A manifest with value errors does not load again, and the scan engine does not check
+    /// values, so such a project is neither saved nor scanned; the errors are shown instead.
+    /// </summary>
+    private bool ShowProjectErrors(ProjectSpec project, string action)
+    {
+        var errors = ProjectManifestValidator.Validate(project).Issues
+            .Where(issue => issue.Severity == ProjectValidationSeverity.Error)
+            .Select(issue => $"{issue.Property}: {issue.Message}")
+            .ToList();
+        if (errors.Count == 0) return false;
+        ShowError($"The project cannot be {action} yet: " + string.Join("; ", errors));
+        return true;
     }
 
     /// <summary>
