@@ -11,8 +11,9 @@ using RenditionProof.Core;
 namespace RenditionProof.Desktop;
 
 /// <summary>
-/// Edits one project, scans it and shows the last scan's findings. The tools are the "ffprobe" and
-/// "ffmpeg" commands on PATH; report branding comes from the studio and accent boxes.
+/// Edits one project, scans it and shows the last scan's findings. The tools are the FFprobe and
+/// FFmpeg commands of Environment setup ("ffprobe" and "ffmpeg" on PATH when blank); report
+/// branding comes from the studio and accent boxes.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -35,6 +36,11 @@ public partial class MainWindow : Window
     /// </summary>
     private bool populating;
     private bool closeConfirmed;
+    /// <summary>
+    /// Set when the recovery prompt was answered Later: this session then neither autosaves over
+    /// nor clears the draft, so it is offered again at the next start.
+    /// </summary>
+    private bool draftKeptForLater;
     private CancellationTokenSource? scanCancellation;
     /// <summary>
     /// The running scan's progress session. Progress&lt;T&gt; posts its updates, so one can arrive
@@ -74,6 +80,8 @@ public partial class MainWindow : Window
         preferences = loaded.Preferences;
         StudioNameBox.Text = preferences.StudioName ?? string.Empty;
         AccentColorBox.Text = preferences.ReportAccentColor ?? string.Empty;
+        FfprobeCommandBox.Text = preferences.FfprobeCommand ?? string.Empty;
+        FfmpegCommandBox.Text = preferences.FfmpegCommand ?? string.Empty;
         if (!string.IsNullOrWhiteSpace(preferences.RecentProjectPath) && File.Exists(preferences.RecentProjectPath))
         {
             await OpenProjectAsync(preferences.RecentProjectPath).ConfigureAwait(true);
@@ -113,6 +121,10 @@ public partial class MainWindow : Window
         else if (choice == ProjectDraftRecoveryChoice.Discard)
         {
             await ClearDraftAsync().ConfigureAwait(true);
+        }
+        else
+        {
+            draftKeptForLater = true;
         }
     }
 
@@ -305,10 +317,10 @@ public partial class MainWindow : Window
     }
 
     private void Batch_Click(object sender, RoutedEventArgs e) =>
-        new BatchScanWindow(tools.FfprobePath, tools.FfmpegPath, projectPath, Branding(), App.RuntimeLogger) { Owner = this }.Show();
+        new BatchScanWindow(tools.FfprobePath, tools.FfmpegPath, projectPath, Branding(), App.RuntimeLogger).Show();
 
     private void Watch_Click(object sender, RoutedEventArgs e) =>
-        new WatchFolderWindow(tools.FfprobePath, tools.FfmpegPath, Branding(), Path.GetDirectoryName(projectPath), App.RuntimeLogger) { Owner = this }.Show();
+        new WatchFolderWindow(tools.FfprobePath, tools.FfmpegPath, Branding(), Path.GetDirectoryName(projectPath), App.RuntimeLogger).Show();
 
     private async void CheckSetup_Click(object sender, RoutedEventArgs e)
     {
@@ -346,6 +358,7 @@ public partial class MainWindow : Window
                 OutputPath = dialog.FileName,
                 FfprobeCommand = tools.FfprobePath,
                 FfmpegCommand = tools.FfmpegPath,
+                RequireVoiceActivity = expectations.VoiceActivity.Enabled,
                 Preferences = CurrentPreferences()
             }).ConfigureAwait(true);
             StatusText.Text = "Diagnostics written to " + result.OutputPath;
@@ -367,12 +380,18 @@ public partial class MainWindow : Window
 
     private void Form_Changed(object sender, RoutedEventArgs e) => MarkChanged();
 
+    private void ToolCommand_Changed(object sender, TextChangedEventArgs e)
+    {
+        tools.FfprobePath = string.IsNullOrWhiteSpace(FfprobeCommandBox.Text) ? "ffprobe" : FfprobeCommandBox.Text.Trim();
+        tools.FfmpegPath = string.IsNullOrWhiteSpace(FfmpegCommandBox.Text) ? "ffmpeg" : FfmpegCommandBox.Text.Trim();
+    }
+
     private void RenditionGrid_CellEditEnding(object? sender, DataGridCellEditEndingEventArgs e) => MarkChanged();
 
     private async void DraftTimer_Tick(object? sender, EventArgs e)
     {
         draftTimer.Stop();
-        if (!hasUnsavedChanges) return;
+        if (!hasUnsavedChanges || draftKeptForLater) return;
         using var _ = RuntimeLog.Bind(runtimeLog);
         var result = await draftStore.SaveAsync(CreateDraft()).ConfigureAwait(true);
         if (!result.Success) StatusText.Text = "Draft not saved: " + result.Error;
@@ -540,6 +559,7 @@ public partial class MainWindow : Window
     private async Task ClearDraftAsync()
     {
         draftTimer.Stop();
+        if (draftKeptForLater) return;
         var result = await draftStore.ClearAsync().ConfigureAwait(true);
         if (!result.Success) StatusText.Text = "Draft not cleared: " + result.Error;
     }
@@ -652,12 +672,15 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Copies the studio and accent boxes into the preferences; blank boxes are stored as unset.
+    /// Copies the studio, accent and tool command boxes into the preferences; blank boxes are stored
+    /// as unset.
     /// </summary>
     private UserPreferences CurrentPreferences()
     {
         preferences.StudioName = string.IsNullOrWhiteSpace(StudioNameBox.Text) ? null : StudioNameBox.Text.Trim();
         preferences.ReportAccentColor = string.IsNullOrWhiteSpace(AccentColorBox.Text) ? null : AccentColorBox.Text.Trim();
+        preferences.FfprobeCommand = string.IsNullOrWhiteSpace(FfprobeCommandBox.Text) ? null : FfprobeCommandBox.Text.Trim();
+        preferences.FfmpegCommand = string.IsNullOrWhiteSpace(FfmpegCommandBox.Text) ? null : FfmpegCommandBox.Text.Trim();
         return preferences;
     }
 

@@ -9,6 +9,12 @@ public sealed class UserPreferences
     public string? StudioName { get; set; }
 
     public string? ReportAccentColor { get; set; }
+
+    /// <summary>Blank means the "ffprobe" command on PATH.</summary>
+    public string? FfprobeCommand { get; set; }
+
+    /// <summary>Blank means the "ffmpeg" command on PATH.</summary>
+    public string? FfmpegCommand { get; set; }
 }
 
 /// <summary>

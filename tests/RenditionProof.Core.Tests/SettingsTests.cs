@@ -56,11 +56,16 @@ public sealed class SettingsTests : IDisposable
         var missing = await store.LoadAsync();
         Assert.True(missing.Warning is null && missing.Preferences.StudioName is null);
 
-        var saved = await store.SaveAsync(new UserPreferences { RecentProjectPath = "p.json", StudioName = "Studio", ReportAccentColor = "#112233" });
+        var saved = await store.SaveAsync(new UserPreferences
+        {
+            RecentProjectPath = "p.json", StudioName = "Studio", ReportAccentColor = "#112233",
+            FfprobeCommand = @"C:\Tools\ffprobe.exe", FfmpegCommand = "ffmpeg7"
+        });
         var loaded = await store.LoadAsync();
         Assert.True(saved.Success);
         Assert.Null(loaded.Warning);
         Assert.Equal(("p.json", "Studio", "#112233"), (loaded.Preferences.RecentProjectPath, loaded.Preferences.StudioName, loaded.Preferences.ReportAccentColor));
+        Assert.Equal((@"C:\Tools\ffprobe.exe", "ffmpeg7"), (loaded.Preferences.FfprobeCommand, loaded.Preferences.FfmpegCommand));
 
         await File.WriteAllTextAsync(Path.Combine(folder, "sub", "preferences.json"), "{ \"studioName\": ");
         var corrupt = await store.LoadAsync();
