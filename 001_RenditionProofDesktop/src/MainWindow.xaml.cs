@@ -382,8 +382,9 @@ public partial class MainWindow : Window
 
     private void ToolCommand_Changed(object sender, TextChangedEventArgs e)
     {
-        tools.FfprobePath = string.IsNullOrWhiteSpace(FfprobeCommandBox.Text) ? "ffprobe" : FfprobeCommandBox.Text.Trim();
-        tools.FfmpegPath = string.IsNullOrWhiteSpace(FfmpegCommandBox.Text) ? "ffmpeg" : FfmpegCommandBox.Text.Trim();
+        var current = CurrentPreferences();
+        tools.FfprobePath = current.FfprobeCommand ?? "ffprobe";
+        tools.FfmpegPath = current.FfmpegCommand ?? "ffmpeg";
     }
 
     private void RenditionGrid_CellEditEnding(object? sender, DataGridCellEditEndingEventArgs e) => MarkChanged();
