@@ -382,9 +382,8 @@ public partial class MainWindow : Window
 
     private void ToolCommand_Changed(object sender, TextChangedEventArgs e)
     {
-        var current = CurrentPreferences();
-        tools.FfprobePath = current.FfprobeCommand ?? "ffprobe";
-        tools.FfmpegPath = current.FfmpegCommand ?? "ffmpeg";
+        tools.FfprobePath = string.IsNullOrWhiteSpace(FfprobeCommandBox.Text) ? "ffprobe" : FfprobeCommandBox.Text.Trim();
+        tools.FfmpegPath = string.IsNullOrWhiteSpace(FfmpegCommandBox.Text) ? "ffmpeg" : FfmpegCommandBox.Text.Trim();
     }
 
     private void RenditionGrid_CellEditEnding(object? sender, DataGridCellEditEndingEventArgs e) => MarkChanged();
