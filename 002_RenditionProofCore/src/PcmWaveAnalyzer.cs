@@ -160,8 +160,8 @@ public sealed class PcmWaveAnalyzer : IPcmAudioAnalyzer
             // Chunks with an odd length carry one pad byte, which is counted in the chunk end.
             var chunkEnd = checked(stream.Position + chunkLength + (chunkLength & 1U));
             // One byte past the end is tolerated so that a final odd chunk missing its pad byte
-            // still parses.
-            if (chunkEnd > stream.Length + 1)
+            // still parses. A data chunk is clamped below instead, so a truncated file still reads.
+            if (chunkEnd > stream.Length + 1 && chunkId != "data")
             {
                 throw new InvalidDataException($"Invalid WAVE chunk length in: {path}");
             }
