@@ -77,6 +77,10 @@ public partial class WatchFolderWindow : System.Windows.Window, IDisposable
             bool wasCancelled = false;
             try
         {
+            // The source is set and the controls locked before the first await, so a second click
+            // while the state loads returns at the check above.
+            watchCancellation = new CancellationTokenSource();
+            SetRunning(true);
             string intake = Path.GetFullPath(IntakeBox.Text.Trim());
             string output = Path.GetFullPath(OutputBox.Text.Trim());
             IReadOnlyList<string> patterns = Patterns();
@@ -92,8 +96,6 @@ public partial class WatchFolderWindow : System.Windows.Window, IDisposable
             // shown before the first pass.
             state = await WatchStateSerializer.LoadAsync(output).ConfigureAwait(true);
             RefreshHistory();
-            watchCancellation = new CancellationTokenSource();
-            SetRunning(true);
             WatchProgress.IsIndeterminate = true;
             while (true)
             {
@@ -309,7 +311,7 @@ public partial class WatchFolderWindow : System.Windows.Window, IDisposable
         RefreshHistory();
         WatchStatus.Text = "Sent output to the Recycle Bin and removed its state entry: " + target;
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException or ArgumentException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException or ArgumentException or OperationCanceledException)
         {
             ShowError(exception.Message);
         }
