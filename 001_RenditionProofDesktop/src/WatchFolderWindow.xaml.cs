@@ -123,14 +123,16 @@ public partial class WatchFolderWindow : System.Windows.Window, IDisposable
                         // the session that is current, and TryApply can reject an update, so an
                         // earlier manifest's progress cannot overwrite the current one.
                         activeWatchScanProgress = scanSession;
-                        var scanProgress = new Progress<ScanProgress>(value =>
+                        // The processor calls this on a pool thread, so the Progress is made on the
+                        // UI thread: it then posts its updates to the dispatcher, which owns the controls.
+                        var scanProgress = Dispatcher.Invoke(() => new Progress<ScanProgress>(value =>
                         {
                             if (generation != watchProgressGeneration || watchCancellation is null || watchCancellation.IsCancellationRequested ||
                                 !ReferenceEquals(activeWatchScanProgress, scanSession) || !scanSession.TryApply(value)) return;
                             WatchStatus.Text = value.Stage == ScanProgressStage.Completed
                                 ? "Reports published; saving watch history..."
                                 : value.DisplayText;
-                        });
+                        }));
                         ((IProgress<ScanProgress>)scanProgress).Report(new ScanProgress(0, 0, "Loading and checking saved project."));
                         ProjectSpec project = await new ManifestSerializer().LoadProjectAsync(snapshot.Path, scanToken).ConfigureAwait(false);
                         ProjectToolRequirements toolRequirements = ProjectToolRequirementResolver.Resolve(project);
