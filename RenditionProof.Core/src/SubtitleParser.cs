@@ -69,19 +69,19 @@ public static class SubtitleParser
         var lines = text.ReplaceLineEndings("\n").Split('\n');
         var cues = new List<SubtitleCue>();
         var issues = new List<SubtitleParseIssue>();
-        var cue_number = 0;
-        var block_start = 0;
-        for (var first_block = true; ; first_block = false)
+        var cueNumber = 0;
+        var blockStart = 0;
+        for (var firstBlock = true; ; firstBlock = false)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            while (block_start < lines.Length && string.IsNullOrWhiteSpace(lines[block_start])) block_start++;
-            if (block_start == lines.Length) break;
-            var start = block_start;
+            while (blockStart < lines.Length && string.IsNullOrWhiteSpace(lines[blockStart])) blockStart++;
+            if (blockStart == lines.Length) break;
+            var start = blockStart;
             var end = start;
             while (end < lines.Length && !string.IsNullOrWhiteSpace(lines[end])) end++;
-            block_start = end;
+            blockStart = end;
             var timing = Array.FindIndex(lines, start, end - start, line => line.Contains("-->", StringComparison.Ordinal));
-            if (vtt && first_block)
+            if (vtt && firstBlock)
             {
                 if (!IsKeyword(lines[start], "WEBVTT")) issues.Add(new("STRUCTURE", start + 1, null, "The WebVTT header line is missing."));
                 // A timing line in the header block means the first cue lacks its blank separator.
@@ -90,20 +90,20 @@ public static class SubtitleParser
             }
             if (vtt && (IsKeyword(lines[start], "NOTE") || IsKeyword(lines[start], "STYLE") || IsKeyword(lines[start], "REGION"))) continue;
 
-            cue_number++;
-            if (timing < 0) { issues.Add(new("STRUCTURE", start + 1, cue_number, "The cue block has no timing line.")); continue; }
+            cueNumber++;
+            if (timing < 0) { issues.Add(new("STRUCTURE", start + 1, cueNumber, "The cue block has no timing line.")); continue; }
             var second = Array.FindIndex(lines, timing + 1, end - timing - 1, line => line.Contains("-->", StringComparison.Ordinal));
-            if (second >= 0) return Boundaries(second, cue_number, cues, issues);
+            if (second >= 0) return Boundaries(second, cueNumber, cues, issues);
             // SRT needs exactly a numeric index before the timing line; WebVTT allows one identifier line.
             if (timing > start + 1 || (!vtt && (timing == start || !int.TryParse(lines[start].Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out _))))
-                issues.Add(new("STRUCTURE", start + 1, cue_number, vtt ? "The cue block has text before its timing line." : "The SRT cue block does not start with a numeric index."));
+                issues.Add(new("STRUCTURE", start + 1, cueNumber, vtt ? "The cue block has text before its timing line." : "The SRT cue block does not start with a numeric index."));
 
             var match = (vtt ? VttTiming : SrtTiming).Match(lines[timing].Trim());
-            if (!match.Success) { issues.Add(new("TIMESTAMP", timing + 1, cue_number, "The timing line cannot be parsed.")); continue; }
-            var cue = new SubtitleCue(cue_number, timing + 1, Seconds(match, 1), Seconds(match, 5));
-            if (cue.EndSeconds < cue.StartSeconds) issues.Add(new("REVERSED", cue.LineNumber, cue_number, "The cue ends before it starts."));
-            else if (cue.EndSeconds == cue.StartSeconds) issues.Add(new("ZERO_DURATION", cue.LineNumber, cue_number, "The cue has zero duration."));
-            if (cues.Count > 0 && cue.StartSeconds < cues[^1].StartSeconds) issues.Add(new("ORDER", cue.LineNumber, cue_number, "The cue starts before the previous cue."));
+            if (!match.Success) { issues.Add(new("TIMESTAMP", timing + 1, cueNumber, "The timing line cannot be parsed.")); continue; }
+            var cue = new SubtitleCue(cueNumber, timing + 1, Seconds(match, 1), Seconds(match, 5));
+            if (cue.EndSeconds < cue.StartSeconds) issues.Add(new("REVERSED", cue.LineNumber, cueNumber, "The cue ends before it starts."));
+            else if (cue.EndSeconds == cue.StartSeconds) issues.Add(new("ZERO_DURATION", cue.LineNumber, cueNumber, "The cue has zero duration."));
+            if (cues.Count > 0 && cue.StartSeconds < cues[^1].StartSeconds) issues.Add(new("ORDER", cue.LineNumber, cueNumber, "The cue starts before the previous cue."));
             cues.Add(cue);
         }
         return new(cues, issues, true);

@@ -49,19 +49,19 @@ public sealed class SubtitleTimingRule : IScanRule
             }
             // Non-null by construction: CandidateDuration returns an asset only when its probe
             // error is blank and its duration is finite and above zero.
-            var duration_seconds = duration.Asset.Media!.DurationSeconds!.Value;
+            var durationSeconds = duration.Asset.Media!.DurationSeconds!.Value;
             // BitIncrement makes the comparison below inclusive of duration plus tolerance: with a
             // 120 s duration, a cue ending at exactly 120.05 s passes and anything larger fails.
-            var inclusive_end = Math.BitIncrement(duration_seconds + PrecisionToleranceSeconds);
+            var inclusiveEnd = Math.BitIncrement(durationSeconds + PrecisionToleranceSeconds);
             // Each overrunning cue gets its own finding, so one subtitle can produce several range
             // failures.
-            foreach (var cue in valid.Where(cue => cue.EndSeconds > inclusive_end))
+            foreach (var cue in valid.Where(cue => cue.EndSeconds > inclusiveEnd))
                 findings.Add(new Finding { RuleId = "RP.SUBTITLE.RANGE", RuleVersion = Version, Status = FindingStatus.Fail, Severity = FindingSeverity.High,
-                    Message = "A subtitle cue ends beyond the confirmed media duration.", Expected = $"cue end <= {Number(duration_seconds)} s + {Number(PrecisionToleranceSeconds)} s precision allowance",
+                    Message = "A subtitle cue ends beyond the confirmed media duration.", Expected = $"cue end <= {Number(durationSeconds)} s + {Number(PrecisionToleranceSeconds)} s precision allowance",
                     Actual = "cue end " + Number(cue.EndSeconds) + " s", AssetPaths = [subtitle.FullPath, duration.Asset.FullPath],
                     Evidence = new Dictionary<string, string> { ["cueIndex"] = Integer(cue.Index), ["lineNumber"] = Integer(cue.LineNumber),
                         ["startSeconds"] = Number(cue.StartSeconds), ["endSeconds"] = Number(cue.EndSeconds),
-                        ["durationSeconds"] = Number(duration_seconds), ["durationSource"] = duration.Reason,
+                        ["durationSeconds"] = Number(durationSeconds), ["durationSource"] = duration.Reason,
                         ["precisionToleranceSeconds"] = Number(PrecisionToleranceSeconds) } });
         }
         return findings;
@@ -80,7 +80,7 @@ public sealed class SubtitleTimingRule : IScanRule
 
     private Finding FromIssue(AssetRecord subtitle, SubtitleParseIssue issue)
     {
-        var (rule_id, status, message) = issue.Code switch
+        var (ruleId, status, message) = issue.Code switch
         {
             "TIMESTAMP" => ("RP.SUBTITLE.TIMESTAMP", FindingStatus.Fail, "A subtitle cue has an invalid timestamp format."),
             "REVERSED" => ("RP.SUBTITLE.REVERSED", FindingStatus.Fail, "A subtitle cue ends before it starts."),
@@ -93,7 +93,7 @@ public sealed class SubtitleTimingRule : IScanRule
         var evidence = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["lineNumber"] = Integer(issue.LineNumber) };
         if (issue.CueIndex is { } index) evidence["cueIndex"] = Integer(index);
         // Fail findings are High; warnings and unknowns are Medium.
-        return new Finding { RuleId = rule_id, RuleVersion = Version, Status = status, Severity = status == FindingStatus.Fail ? FindingSeverity.High : FindingSeverity.Medium, Message = message,
+        return new Finding { RuleId = ruleId, RuleVersion = Version, Status = status, Severity = status == FindingStatus.Fail ? FindingSeverity.High : FindingSeverity.Medium, Message = message,
             Expected = "valid subtitle structure and ordered cue timestamps", Actual = issue.Code, AssetPaths = [subtitle.FullPath], Evidence = evidence };
     }
 
@@ -112,12 +112,12 @@ public sealed class SubtitleTimingRule : IScanRule
         }
         // Same-source assets must also share master status, so a rendition never picks up media
         // belonging to the master.
-        var same_source = context.Assets.Where(asset => asset.IsMaster == subtitle.IsMaster && string.Equals(asset.SourceId, subtitle.SourceId, StringComparison.OrdinalIgnoreCase)).ToList();
-        var same_candidates = AssetPairing.PrimaryCandidates(kind, same_source);
+        var sameSource = context.Assets.Where(asset => asset.IsMaster == subtitle.IsMaster && string.Equals(asset.SourceId, subtitle.SourceId, StringComparison.OrdinalIgnoreCase)).ToList();
+        var sameCandidates = AssetPairing.PrimaryCandidates(kind, sameSource);
         // Once any video or audio shares the subtitle's source, the answer comes from that source
         // alone, even when its candidates are ambiguous or unreadable; falling back to the master
         // would swap identities.
-        if (same_source.Any(asset => asset.Kind is AssetKind.Video or AssetKind.Audio)) return CandidateDuration(same_candidates, "same-source");
+        if (sameSource.Any(asset => asset.Kind is AssetKind.Video or AssetKind.Audio)) return CandidateDuration(sameCandidates, "same-source");
         // A master subtitle has no further source to consult, so its range stays unknown.
         if (subtitle.IsMaster) return new(null, "media-duration-unavailable");
         return CandidateDuration(AssetPairing.MasterCandidates(context), "approved-master");
