@@ -4,7 +4,7 @@ namespace RenditionProof.Core;
 
 /// <summary>
 /// Measures signed 16-bit PCM proxies and records the compact statistics used by
-/// media request and recipe expectations.
+/// the audio quality checks.
 /// </summary>
 public sealed class PcmWaveAnalyzer : IPcmAudioAnalyzer
 {
@@ -23,7 +23,7 @@ public sealed class PcmWaveAnalyzer : IPcmAudioAnalyzer
         // fall back to one frame per window.
         var windowFrameTarget = Math.Max(1, layout.SampleRate * AnalysisWindowMilliseconds / 1000);
         // For example, -0.1 dBFS gives ceil(32767 × 0.98855) ≈ 32392.
-        var clippingMagnitude = (int)Math.Ceiling(32_767 * DbToAmplitude(expectations.ClippingThresholdDbFs));
+        var clippingMagnitude = (int)Math.Ceiling(short.MaxValue * DbToAmplitude(expectations.ClippingThresholdDbFs));
         // Squared because it is compared with a mean square of full-scale-normalised samples.
         var silenceSquaredThreshold = Math.Pow(DbToAmplitude(expectations.SilenceThresholdDbFs), 2d);
 
@@ -78,7 +78,7 @@ public sealed class PcmWaveAnalyzer : IPcmAudioAnalyzer
                     if (magnitude >= clippingMagnitude) clippedSamples++;
                     var square = (double)sample * sample;
                     channelSquares[channel] += square;
-                    frameMeanSquare += square / (32_767d * 32_767d);
+                    frameMeanSquare += square / (short.MaxValue * short.MaxValue);
                 }
                 frames++;
                 windowFrames++;
@@ -122,14 +122,14 @@ public sealed class PcmWaveAnalyzer : IPcmAudioAnalyzer
             trailingSilentFrames = frames;
             maximumSilentFrames = frames;
         }
-        var rmsDbFs = channelSquares.Select(sum => AmplitudeToDb(Math.Sqrt(sum / frames) / 32_767d)).ToList();
+        var rmsDbFs = channelSquares.Select(sum => AmplitudeToDb(Math.Sqrt(sum / frames) / short.MaxValue)).ToList();
         return new AudioAnalysisRecord
         {
             SampleRate = layout.SampleRate,
             Channels = layout.Channels,
             Frames = frames,
             DurationSeconds = frames / (double)layout.SampleRate,
-            PeakDbFs = AmplitudeToDb(peakMagnitude / 32_767d),
+            PeakDbFs = AmplitudeToDb(peakMagnitude / (double)short.MaxValue),
             ClippedSampleCount = clippedSamples,
             ClippedSamplePercent = 100.0 * clippedSamples / (frames * layout.Channels),
             MaxSilenceSeconds = maximumSilentFrames / (double)layout.SampleRate,
