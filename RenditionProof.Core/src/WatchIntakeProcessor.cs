@@ -204,7 +204,7 @@ public static class WatchOutputRetention
         // file must exist, before the folder counts as a watch report.
         if (suffix.Length is not (12 or 20) || suffix.Any(character => !Uri.IsHexDigit(character))
             || !entry.ManifestSha256.StartsWith(suffix, StringComparison.OrdinalIgnoreCase)
-            || !File.Exists(Path.Combine(target, "renditionproof-report.json")))
+            || !File.Exists(Path.Combine(target, JsonReportWriter.FileName)))
         {
             throw new InvalidOperationException(
                 "Retention target is not a verified RenditionProof watch report directory.");
