@@ -49,7 +49,7 @@ public sealed class ManifestSerializer
         if (string.IsNullOrWhiteSpace(path)) return null;
         try
         {
-            var fullPath = System.IO.Path.GetFullPath(path);
+            var fullPath = Path.GetFullPath(path);
             var bytes = await File.ReadAllBytesAsync(fullPath, cancellationToken).ConfigureAwait(false);
             var result = JsonSerializer.Deserialize<ScanResult>(bytes, CreateJsonOptions());
             return result is null ? null : new ScanBaseline(result, fullPath, Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant());
@@ -134,7 +134,7 @@ public sealed class ManifestSerializer
     private static bool IsYaml(string path)
     {
         // Extensions compare case-insensitively, so "PROJECT.JSON" is JSON.
-        var extension = System.IO.Path.GetExtension(path);
+        var extension = Path.GetExtension(path);
         if (extension.Equals(".json", StringComparison.OrdinalIgnoreCase)) return false;
         if (extension.Equals(".yaml", StringComparison.OrdinalIgnoreCase) || extension.Equals(".yml", StringComparison.OrdinalIgnoreCase)) return true;
         throw new ArgumentException($"Project manifest must be a .json, .yaml or .yml file: {path}", nameof(path));
