@@ -60,9 +60,7 @@ public sealed record FindingReview(
                 return null;
             }
 
-            const FileAttributes directory = FileAttributes.Directory;
-            const FileAttributes reparsePoint = FileAttributes.ReparsePoint;
-            if (!File.Exists(fullPath) || (File.GetAttributes(fullPath) & directory) != 0)
+            if (!File.Exists(fullPath) || (File.GetAttributes(fullPath) & FileAttributes.Directory) != 0)
             {
                 return null;
             }
@@ -71,7 +69,7 @@ public sealed record FindingReview(
             // any link on the path is refused.
             for (var directoryPath = fullPath; directoryPath is not null; directoryPath = Path.GetDirectoryName(directoryPath))
             {
-                if ((File.GetAttributes(directoryPath) & reparsePoint) != 0)
+                if ((File.GetAttributes(directoryPath) & FileAttributes.ReparsePoint) != 0)
                 {
                     return null;
                 }

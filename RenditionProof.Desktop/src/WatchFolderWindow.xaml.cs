@@ -50,7 +50,7 @@ public partial class WatchFolderWindow : System.Windows.Window, IDisposable
         HistoryGrid.ItemsSource = history;
         // Blank input uses the current directory. Default intake and output folders are placed
         // side by side under the base.
-        string baseDirectory = string.IsNullOrWhiteSpace(suggestedBaseDirectory) ? System.Environment.CurrentDirectory : Path.GetFullPath(suggestedBaseDirectory);
+        string baseDirectory = string.IsNullOrWhiteSpace(suggestedBaseDirectory) ? Environment.CurrentDirectory : Path.GetFullPath(suggestedBaseDirectory);
         IntakeBox.Text = Path.Combine(baseDirectory, "intake");
         OutputBox.Text = Path.Combine(baseDirectory, "watch-results");
     }
@@ -89,7 +89,7 @@ public partial class WatchFolderWindow : System.Windows.Window, IDisposable
             int settleSeconds = Integer(SettleBox.Text, "Settle seconds", 0, 3600);
             int pollSeconds = Integer(PollBox.Text, "Poll seconds", 1, 3600);
             // Jobs comes from the selected item's text, which is one of 1, 2, 4 or 8.
-            int jobs = int.Parse(((System.Windows.Controls.ContentControl)((System.Windows.Controls.Primitives.Selector)JobsBox).SelectedItem).Content!.ToString()!, CultureInfo.InvariantCulture);
+            int jobs = int.Parse(((System.Windows.Controls.ContentControl)JobsBox.SelectedItem).Content!.ToString()!, CultureInfo.InvariantCulture);
             WatchIntakeProcessor.ValidateConfiguration(intake, output, patterns);
             Directory.CreateDirectory(output);
             // State is loaded from the output folder, which was created just above. Its history is
@@ -203,7 +203,7 @@ public partial class WatchFolderWindow : System.Windows.Window, IDisposable
                 // The token is passed to the delay, so cancelling during the wait between polls
                 // throws OperationCanceledException. That leads to the cancelled path without
                 // starting another pass.
-                await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(pollSeconds), token).ConfigureAwait(true);
+                await Task.Delay(TimeSpan.FromSeconds(pollSeconds), token).ConfigureAwait(true);
             }
         }
         catch (OperationCanceledException)
@@ -256,7 +256,7 @@ public partial class WatchFolderWindow : System.Windows.Window, IDisposable
         {
             // Only the folder of the chosen file is passed to the loader. The output box is
             // switched to that folder so later runs and deletes use it.
-            string output = Path.GetDirectoryName(Path.GetFullPath(dialog.FileName)) ?? System.Environment.CurrentDirectory;
+            string output = Path.GetDirectoryName(Path.GetFullPath(dialog.FileName)) ?? Environment.CurrentDirectory;
             state = await WatchStateSerializer.LoadAsync(output).ConfigureAwait(true);
             OutputBox.Text = output;
             RefreshHistory();
