@@ -511,7 +511,7 @@ public partial class BatchScanWindow : Window, IDisposable
         {
             var totalsPath = Path.Combine(
                 completedOutputRoot,
-                "renditionproof-batch-summary.html");
+                BatchScanHtmlWriter.FileName);
             // Falls back to opening the folder itself when no dashboard file exists there, for
             // example after loading a summary without its HTML.
             Process.Start(new ProcessStartInfo(

@@ -487,7 +487,7 @@ public partial class MainWindow : Window
             if (dialog.ShowDialog(this) != true) return false;
             target = dialog.FileName;
         }
-        var currentReport = lastOutputDirectory is null ? null : Path.Combine(lastOutputDirectory, "renditionproof-report.json");
+        var currentReport = lastOutputDirectory is null ? null : Path.Combine(lastOutputDirectory, JsonReportWriter.FileName);
         using var operation = RuntimeLog.Begin("desktop", "save_project", target!);
         try
         {

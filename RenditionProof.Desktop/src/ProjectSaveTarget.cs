@@ -27,7 +27,7 @@ public static class ProjectSaveTarget
         EnsureSafeAncestors(destination, true);
         // This blocks an existing file with the report's fixed name even when no current report
         // path is given.
-        if (File.Exists(destination) && Path.GetFileName(destination).Equals("renditionproof-report.json", StringComparison.OrdinalIgnoreCase))
+        if (File.Exists(destination) && Path.GetFileName(destination).Equals(JsonReportWriter.FileName, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidDataException("An existing scan report filename cannot be overwritten by a project file. Choose another name or directory.");
         }

@@ -180,7 +180,7 @@ public partial class WatchFolderWindow : System.Windows.Window, IDisposable
                     token).ConfigureAwait(true);
                 // The dashboard is rewritten only when this pass processed something, or when the
                 // dashboard file does not exist yet. Idle polling passes leave it untouched.
-                if (cycle.ProcessedCount > 0 || !File.Exists(Path.Combine(output, "renditionproof-watch-state.html")))
+                if (cycle.ProcessedCount > 0 || !File.Exists(Path.Combine(output, WatchStateHtmlWriter.FileName)))
                 {
                     await WatchStateHtmlWriter.WriteAsync(state, output, branding, token).ConfigureAwait(true);
                 }
@@ -280,7 +280,7 @@ public partial class WatchFolderWindow : System.Windows.Window, IDisposable
     private void OpenDashboard_Click(object sender, RoutedEventArgs e)
     {
         string dashboard;
-        try { dashboard = Path.Combine(Path.GetFullPath(OutputBox.Text.Trim()), "renditionproof-watch-state.html"); }
+        try { dashboard = Path.Combine(Path.GetFullPath(OutputBox.Text.Trim()), WatchStateHtmlWriter.FileName); }
         catch (Exception exception) when (exception is ArgumentException or NotSupportedException) { ShowError(exception.Message); return; }
         if (!File.Exists(dashboard)) { ShowError("Run or load a watch folder with a published HTML dashboard first."); return; }
         Process.Start(new ProcessStartInfo(dashboard) { UseShellExecute = true });
