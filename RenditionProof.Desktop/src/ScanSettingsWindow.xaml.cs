@@ -10,7 +10,7 @@ using System.Windows.Controls;
 
 namespace RenditionProof.Desktop;
 
-public partial class ScanSettingsWindow : System.Windows.Window
+public partial class ScanSettingsWindow : Window
 {
     /// <summary>
     /// Set while Populate writes the boxes, so each box's TextChanged does not validate a

@@ -10,7 +10,7 @@ using RenditionProof.Core;
 
 namespace RenditionProof.Desktop;
 
-public partial class WatchFolderWindow : System.Windows.Window, IDisposable
+public partial class WatchFolderWindow : Window, IDisposable
 {
     /// <summary>
     /// One grid row. It keeps the source entry so that delete can remove exactly that entry from
